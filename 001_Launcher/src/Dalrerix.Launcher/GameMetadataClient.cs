@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-namespace Dalrerix.Launcher
+namespace Conflux.Launcher
 {
     public sealed class GameMetadataClient
     {

@@ -1,5 +1,5 @@
 using System.Text.Json;
 
-namespace Dalrerix.Launcher;
+namespace Conflux.Launcher;
 
 public enum LauncherPhase { Checking, Downloading, Applying, Ready, GameRunning, Failed, Blocked }

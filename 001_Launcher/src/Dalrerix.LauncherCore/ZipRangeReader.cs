@@ -5,7 +5,7 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace Dalrerix.Launcher;
+namespace Conflux.Launcher;
 
 internal sealed class ZipRangeReader
 {

@@ -5,9 +5,7 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Threading;
 using System.Security.Principal;
-using Conflux.Launcher.Core;
 using Conflux.Setup;
-using ConfluxSetupSupport;
 using Velopack;
 using WpfApplication = System.Windows.Application;
 
@@ -89,8 +87,8 @@ static class Program
                                     launcherFlow.StateChanged += window.RenderLauncherState;
                                 }
                                 await launcherFlow.RefreshAsync(t);
-                                return launcherFlow.State.Phase is LauncherPhase.UpdateRequired
-                                    or LauncherPhase.ApplyingUpdate;
+                                return launcherFlow.State.Phase is not (LauncherPhase.Downloading
+                                    or LauncherPhase.Applying);
                             }, token), repair);
                     window.Configure(packageFlow, game, store,
                         installed, layout.Root, log);

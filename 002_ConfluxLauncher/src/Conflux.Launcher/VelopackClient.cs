@@ -1,7 +1,6 @@
 namespace Conflux.Launcher;
 
 using System.Net.Http;
-using Conflux.Launcher.Core;
 using Velopack;
 using Velopack.Sources;
 

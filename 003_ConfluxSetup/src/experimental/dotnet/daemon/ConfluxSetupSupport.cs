@@ -1,8 +1,9 @@
-using Conflux.Launcher.Core;
 using Conflux.Setup;
 
 internal class Program
 {
+    private static int Main(string[] args) => Run(args);
+
     private static int Run(string[] args)
     {
         try
