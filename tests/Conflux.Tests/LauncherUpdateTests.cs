@@ -2,14 +2,14 @@ using Conflux.Launcher;
 
 namespace Conflux.Tests;
 
-public class LauncherUpdateTests
+public class LauncherUpdateTests : TempFolder
 {
-    private sealed class Updates(Exception? failure = null) : IUpdateClient
+    private sealed class Updates(Exception? failure = null, bool offers = true) : IUpdateClient
     {
         public UpdateCandidate Offered { get; } = new("2.0.0");
         public UpdateCandidate? Applied { get; private set; }
         public Task<UpdateCandidate> CheckAsync(CancellationToken cancellationToken) =>
-            failure is null ? Task.FromResult(Offered) : Task.FromException<UpdateCandidate>(failure);
+            failure is null ? Task.FromResult(offers ? Offered : null!) : Task.FromException<UpdateCandidate>(failure);
         public Task DownloadAsync(UpdateCandidate candidate, Action<int> progress, CancellationToken cancellationToken)
         {
             progress(40);
@@ -42,5 +42,25 @@ public class LauncherUpdateTests
 
         Assert.Equal(LauncherPhase.Failed, flow.State.Phase);
         Assert.Equal("Update check failed: offline", flow.State.Message);
+    }
+
+    [Fact]
+    public async Task PlayStartsTheGameWhenTheRepairGateFindsNoRepair()
+    {
+        var root = Path.Combine(Temp, "Conflux");
+        var exe = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "game")).FullName, "Conflux.exe");
+        File.WriteAllText(exe, "#!/bin/sh\necho played > played.txt\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var repair = new Conflux.Setup.RepairTransaction(Path.Combine(Temp, "recovery")).Gate(root);
+        var flow = new UpdateFlow(new Updates(offers: false), new InstalledGame(root), repair: repair);
+
+        await flow.RefreshAsync(default);
+        Assert.True(flow.State.CanPlay);
+        flow.Play();
+
+        Assert.Equal(LauncherPhase.GameRunning, flow.State.Phase);
+        var played = Path.Combine(root, "game", "played.txt");
+        for (var wait = 0; wait < 100 && !File.Exists(played); wait++) await Task.Delay(50);
+        Assert.True(File.Exists(played));
     }
 }

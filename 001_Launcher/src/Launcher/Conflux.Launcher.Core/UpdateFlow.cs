@@ -126,7 +126,7 @@ public sealed class UpdateFlow
         try
         {
             if (State.Phase is LauncherPhase.Applying or LauncherPhase.Blocked) return;
-            if (repair is not null || DeferWhileGameRunning()) return;
+            if (RepairBlocks(CancellationToken.None).GetAwaiter().GetResult() || DeferWhileGameRunning()) return;
             if (!game.Exists)
             {
                 Fail(new FileNotFoundException("The installed game executable is missing"), "Game unavailable");

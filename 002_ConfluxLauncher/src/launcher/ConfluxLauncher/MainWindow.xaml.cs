@@ -300,7 +300,7 @@ public partial class MainWindow : Window
         {
             if (lifetime.IsCancellationRequested) return;
             launcherApplying = state.Phase == LauncherPhase.Applying;
-            if (state.Phase is not (LauncherPhase.Downloading or LauncherPhase.Applying)) return;
+            if (state.Phase is not (LauncherPhase.Downloading or LauncherPhase.Applying)) { if (launcherOnly is not null) RetryButton.IsEnabled = true; return; }
             StatusTitle.Text = state.Phase == LauncherPhase.Downloading ? "Updating launcher" : "Installing launcher update";
             Substatus.Text = state.Message;
             PlayButton.IsEnabled = RetryButton.IsEnabled = false;
