@@ -1,6 +1,6 @@
 namespace Conflux.Launcher;
 
-public enum GamePhase { Checking, Absent, Installing, Playable, UpdateAvailable, Failed, Running, Blocked, NeedsInstall = Absent, ReadyToPlay = Playable, Playing = Running, PleaseWait = Blocked }
+public enum GamePhase { Checking, Absent, Installing, Playable, UpdateAvailable, Failed, Running, Blocked }
 
 public interface IGamePackages { Task<GameManifest> CheckAsync(CancellationToken cancellationToken); Task InstallAsync(GameManifest manifest, IProgress<GameTransferProgress> progress, CancellationToken cancellationToken); }
 public interface IInstalledGame { bool Exists { get; } bool IsRunning { get; } void Start(); }

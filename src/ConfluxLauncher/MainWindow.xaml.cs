@@ -314,40 +314,40 @@ public partial class MainWindow : Window
         if (launcherApplying) return;   // the launcher update is being applied
         StatusTitle.Text = state.Phase switch
         {
-            GamePhase.NeedsInstall => "Your next run awaits",
+            GamePhase.Absent => "Your next run awaits",
             GamePhase.Installing => "Installing Conflux",
-            GamePhase.ReadyToPlay => "Ready to play",
-            GamePhase.Playing => "Conflux is running",
+            GamePhase.Playable => "Ready to play",
+            GamePhase.Running => "Conflux is running",
             GamePhase.Failed => "Update unavailable",
-            GamePhase.PleaseWait => "Please wait",
+            GamePhase.Blocked => "Please wait",
             GamePhase.UpdateAvailable => "Game update available",
             _ => "Checking for updates"
         };
         Substatus.Text = state.Phase switch
         {
-            GamePhase.NeedsInstall => "Install the game to begin your adventure.",
-            GamePhase.ReadyToPlay => "Your installed game is ready.",
+            GamePhase.Absent => "Install the game to begin your adventure.",
+            GamePhase.Playable => "Your installed game is ready.",
             GamePhase.Installing => "Your game will be ready in a moment.",
-            GamePhase.Playing => "Updates will resume after your game closes.",
+            GamePhase.Running => "Updates will resume after your game closes.",
             GamePhase.Failed when state.CanPlay => "You can play your installed version or retry.",
             _ => state.Message
         };
         // The install button reveals the size and destination before committing.
         InstallDetails.Visibility = state.CanInstall && state.ArchiveLength > 0 ? Visibility.Visible : Visibility.Collapsed;
         InstallDetails.Text = $"Download: {state.ArchiveLength / 1_048_576d:0.#} MB\nInstall location: {InstallationRoot}";
-        StatusIcon.Text = state.Phase switch { GamePhase.ReadyToPlay => "✓", GamePhase.Failed => "!", GamePhase.Playing => "▶", _ => "↓" };
+        StatusIcon.Text = state.Phase switch { GamePhase.Playable => "✓", GamePhase.Failed => "!", GamePhase.Running => "▶", _ => "↓" };
         PlayButton.IsEnabled = state.CanPlay || state.CanInstall;
         PlayLabel.Text = state.Phase switch
         {
-            GamePhase.NeedsInstall => "Install game",
+            GamePhase.Absent => "Install game",
             GamePhase.Installing => "Installing…",
-            GamePhase.Playing => "Playing",
+            GamePhase.Running => "Playing",
             _ => state.CanPlay ? "▶  Play" : state.CanInstall ? "Retry install" : "▶  Play"
         };
 
         PlayLabel.Foreground = new SolidColorBrush(PlayButton.IsEnabled ? Color.FromRgb(42, 26, 6) : Color.FromRgb(217, 201, 169));
         RetryButton.Content = state.Phase == GamePhase.Failed ? "Retry" : "Check for updates";
-        RetryButton.IsEnabled = state.Phase is GamePhase.NeedsInstall or GamePhase.ReadyToPlay or GamePhase.Failed or GamePhase.PleaseWait;
+        RetryButton.IsEnabled = state.Phase is GamePhase.Absent or GamePhase.Playable or GamePhase.Failed or GamePhase.Blocked;
         DownloadProgress.Visibility = state.Phase == GamePhase.Installing ? Visibility.Visible : Visibility.Collapsed;
         ProgressLabel.Visibility = state.Phase == GamePhase.Installing ? Visibility.Visible : Visibility.Collapsed;
         DownloadProgress.Value = state.TotalBytes > 0 ? 100.0 * state.CompletedBytes / state.TotalBytes : 0;
@@ -382,9 +382,9 @@ public partial class MainWindow : Window
             {
                 if (flow is null || game is null || refreshing) continue;
                 var phase = flow.State.Phase;
-                if (phase is not (GamePhase.Playing or GamePhase.ReadyToPlay)) continue;
+                if (phase is not (GamePhase.Running or GamePhase.Playable)) continue;
                 bool needRefresh;
-                try { needRefresh = phase == GamePhase.Playing || game.IsRunning; }
+                try { needRefresh = phase == GamePhase.Running || game.IsRunning; }
                 catch (ProcessInspectionException) { needRefresh = true; }
                 if (needRefresh) await Refresh();
             }
