@@ -24,11 +24,11 @@ public sealed class BridgeMigration
             byte[] manifestBytes;
             if (File.Exists(receiptPath))
             {
-                using var receipt = GameMetadataJson.Parse(ReadBounded(receiptPath));
-                var marker = GameMetadataJson.Read(receipt.RootElement, LauncherJson.Default.Receipt, "schemaVersion", "version", "manifestSha256");
-                if (marker.SchemaVersion != 1 || !GameMetadataJson.ValidHash(marker.ManifestSha256)) return false;
+                using var doc = GameMetadataJson.Parse(ReadBounded(receiptPath));
+                var receipt = GameMetadataJson.Read(doc.RootElement, LauncherJson.Default.Receipt, "schemaVersion", "version", "manifestSha256");
+                if (receipt.SchemaVersion != 1 || !GameMetadataJson.ValidHash(receipt.ManifestSha256)) return false;
                 manifestBytes = ReadBounded(Path.Combine(layout.LauncherRoot, "bridge-game-manifest.json"));
-                if (!Hash(manifestBytes).Equals(marker.ManifestSha256, System.StringComparison.OrdinalIgnoreCase) || ParseManifest(manifestBytes).Version != marker.Version) return false;
+                if (!Hash(manifestBytes).Equals(receipt.ManifestSha256, System.StringComparison.OrdinalIgnoreCase) || ParseManifest(manifestBytes).Version != receipt.Version) return false;
             }
             else
             {

@@ -10,11 +10,11 @@ public sealed class GamePackageInstaller
 {
     private readonly InstallationLayout _layout;
     private readonly OriginHttpClient _http;
-    private readonly Func<IEnumerable<ProcessRecord>>? _observation;
+    private readonly Func<IEnumerable<ProcessRecord>>? _processes;
     private const long CoalesceGap = 65_536;
     private const int MaximumChangedPercent = 50;
     public GamePackageInstaller(InstallationLayout layout, OriginHttpClient http,
-        Func<IEnumerable<ProcessRecord>>? processes = null) { _layout = layout; _http = http; _observation = processes; }
+        Func<IEnumerable<ProcessRecord>>? processes = null) { _layout = layout; _http = http; _processes = processes; }
 
     internal static void VerifyExistingVersion(string directory, GameManifest manifest, CancellationToken cancellationToken)
     {
@@ -77,7 +77,7 @@ public sealed class GamePackageInstaller
         if (!manifest.Files.Any(f => f.Path == "Conflux.exe")) throw new InvalidDataException("Conflux.exe is required.");
         using var installationLock = new GameInstallationLock(_layout);
         var store = new GameVersionStore(_layout); var target = store.VersionPath(manifest.Version);
-        var game = new InstalledGame(_layout, _observation); if (game.IsRunning) throw new InvalidOperationException("Conflux is running.");
+        var game = new InstalledGame(_layout, _processes); if (game.IsRunning) throw new InvalidOperationException("Conflux is running.");
         GameStaging.CleanStale(_layout.GameRoot, "staging-");
         var required = checked(manifest.ArchiveLength + manifest.UncompressedLength);
         var drive = new DriveInfo(Path.GetPathRoot(_layout.GameRoot)!); if (drive.AvailableFreeSpace < required) throw new IOException("Insufficient disk space.");

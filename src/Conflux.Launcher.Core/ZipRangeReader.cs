@@ -121,7 +121,7 @@ internal sealed class ZipRangeReader
             var extraLength = BinaryPrimitives.ReadUInt16LittleEndian(entry[30..]);
             var commentLength = BinaryPrimitives.ReadUInt16LittleEndian(entry[32..]);
             var disk = BinaryPrimitives.ReadUInt16LittleEndian(entry[34..]);
-            var offset = BinaryPrimitives.ReadInt32LittleEndian(entry[38..]);
+            var externalAttributes = BinaryPrimitives.ReadInt32LittleEndian(entry[38..]);
             var localOffset = BinaryPrimitives.ReadUInt32LittleEndian(entry[42..]);
             if ((flags & 1) != 0 || disk != 0 || compressed == 0xffffffff || length == 0xffffffff || localOffset == 0xffffffff
                 || directory.Length - cursor - 46 < nameLength + extraLength + commentLength)
@@ -135,7 +135,7 @@ internal sealed class ZipRangeReader
                 throw new InvalidDataException("Unsupported entry name encoding.");
             }
             var name = new UTF8Encoding(false, throwOnInvalidBytes: true).GetString(nameBytes);
-            result.Add(new ZipCentralEntry(name, flags, method, compressed, length, localOffset, offset));
+            result.Add(new ZipCentralEntry(name, flags, method, compressed, length, localOffset, externalAttributes));
             cursor += 46 + nameLength + extraLength + commentLength;
         }
 
