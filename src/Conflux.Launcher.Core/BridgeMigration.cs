@@ -109,7 +109,7 @@ public sealed class BridgeMigration
         var mode = string.Equals(layout.Root, layout.LauncherRoot, System.StringComparison.OrdinalIgnoreCase) ? "legacy" : "nested";
         AtomicWrite(path, JsonSerializer.SerializeToUtf8Bytes(new InstallationLayout.LayoutMarker(1, "Conflux.Client", mode), LauncherJson.Default.LayoutMarker), token);
     }
-    private static byte[] ReadBounded(string path) { GameVersionStore.Safe(path); using var stream = File.OpenRead(path); if (stream.Length > 1_048_576) throw new InvalidDataException("Bridge metadata too large."); var bytes = new byte[(int)stream.Length]; stream.ReadExactly(bytes); return bytes; }
+    private static byte[] ReadBounded(string path) { GameVersionStore.Safe(path); using var stream = File.OpenRead(path); if (stream.Length > GameMetadataJson.MaximumBytes) throw new InvalidDataException("Bridge metadata too large."); var bytes = new byte[(int)stream.Length]; stream.ReadExactly(bytes); return bytes; }
     internal sealed record Receipt(
         [property: System.Text.Json.Serialization.JsonPropertyName("schemaVersion")] int SchemaVersion,
         [property: System.Text.Json.Serialization.JsonPropertyName("version")] string Version,

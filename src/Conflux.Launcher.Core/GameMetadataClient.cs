@@ -28,10 +28,10 @@ namespace Conflux.Launcher
         async Task<byte[]> ReadBoundedAsync(string path, CancellationToken cancellationToken)
         {
             using var response = await http.GetAsync(path, cancellationToken).ConfigureAwait(false);
-            if (response.Content.Headers.ContentLength is > 1048576) throw new InvalidDataException("Metadata exceeds the 1 MiB limit.");
+            if (response.Content.Headers.ContentLength is > GameMetadataJson.MaximumBytes) throw new InvalidDataException("Metadata exceeds the 1 MiB limit.");
             await using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
             using var output = new MemoryStream(); var buffer = new byte[8192];
-            while (true) { int read = await input.ReadAsync(buffer.AsMemory(0, Math.Min(buffer.Length, checked((int)1048577 - (int)output.Length))), cancellationToken).ConfigureAwait(false); if (read == 0) return output.ToArray(); output.Write(buffer, 0, read); if (output.Length > 1048576) throw new InvalidDataException("Metadata exceeds the 1 MiB limit."); }
+            while (true) { int read = await input.ReadAsync(buffer.AsMemory(0, Math.Min(buffer.Length, checked(GameMetadataJson.MaximumBytes + 1 - (int)output.Length))), cancellationToken).ConfigureAwait(false); if (read == 0) return output.ToArray(); output.Write(buffer, 0, read); if (output.Length > GameMetadataJson.MaximumBytes) throw new InvalidDataException("Metadata exceeds the 1 MiB limit."); }
         }
         public static void Validate(GameManifest manifest) => Validate(manifest, manifest.Version);
         static void Validate(GameManifest manifest, string version)

@@ -206,7 +206,7 @@ public partial class MainWindow : Window
     // Up to 12 releases, newest first, each with the feed's coloured groups.
     internal void LoadFeed(string changelog, string releaseNotes, string version)
     {
-        var entries = ChangelogFeed.Parse(changelog, 12);
+        var entries = ChangelogFeed.Parse(changelog, ChangelogFeed.DefaultMaxEntries);
         if (entries.Count == 0) entries = ChangelogFeed.FromReleaseNotes(releaseNotes, version);
         FeedPanel.Children.Clear();
         if (entries.Count == 0)
