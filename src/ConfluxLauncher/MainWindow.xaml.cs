@@ -158,25 +158,25 @@ public partial class MainWindow : Window
         var (incoming, outgoing) = heroFrontShown ? (HeroBack, HeroFront) : (HeroFront, HeroBack);
         var (inLabel, outLabel) = heroFrontShown ? (HeroLabelBack, HeroLabel) : (HeroLabel, HeroLabelBack);
         Panel.SetZIndex(incoming, 1); Panel.SetZIndex(outgoing, 0);
-        incoming!.Source = heroImages[index];
-        inLabel!.Text = HeroSlides[index].Label;
+        incoming.Source = heroImages[index];
+        inLabel.Text = HeroSlides[index].Label;
         heroFrontShown = !heroFrontShown;
-        foreach (UIElement element in new UIElement?[] { incoming, outgoing, inLabel, outLabel })
-            element!.BeginAnimation(UIElement.OpacityProperty, null);
+        foreach (UIElement element in new UIElement[] { incoming, outgoing, inLabel, outLabel })
+            element.BeginAnimation(UIElement.OpacityProperty, null);
         if (animate && Animated)
         {
-            incoming!.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, HeroFade));
-            inLabel!.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, HeroFade));
-            outLabel!.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0, HeroFade));
+            incoming.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, HeroFade));
+            inLabel.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, HeroFade));
+            outLabel.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0, HeroFade));
             // Hold the outgoing layer at full opacity for the WHOLE crossfade, then drop it in
             // a single step. Animating it to 0 would expose whatever sits beneath the hero.
-            outgoing!.Opacity = 1;
+            outgoing.Opacity = 1;
             var hold = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(1)) { BeginTime = HeroFade };
-            outgoing!.BeginAnimation(OpacityProperty, hold);
+            outgoing.BeginAnimation(OpacityProperty, hold);
         }
         else
         {
-            incoming!.Opacity = 1; outgoing!.Opacity = 0; inLabel!.Opacity = 1; outLabel!.Opacity = 0;
+            incoming.Opacity = 1; outgoing.Opacity = 0; inLabel.Opacity = 1; outLabel.Opacity = 0;
         }
     }
 
@@ -358,7 +358,7 @@ public partial class MainWindow : Window
         RefreshFeedSource();
         try
         {
-            InstalledGameVersion active = store?.ReadActive()!;
+            var active = store?.ReadActive();
             InstalledLabel.Text = active is not null ? $"Game {active.Version}" : game?.Exists == true ? "Bundled game" : "Game not installed";
         }
         catch { InstalledLabel.Text = "Game activation unavailable"; }

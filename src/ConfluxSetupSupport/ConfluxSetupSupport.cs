@@ -22,8 +22,7 @@ internal class Program
             switch (args[0])
             {
                 case "validate":
-                    var pending = repairs.IsPending(args[1]);
-                    Console.WriteLine(pending ? args[1] : SetupDestination.Validate(args[1]).LauncherRoot);
+                    Console.WriteLine(repairs.IsPending(args[1]) ? args[1] : SetupDestination.Validate(args[1]).LauncherRoot);
                     break;
 
                 case "prepare-repair":
