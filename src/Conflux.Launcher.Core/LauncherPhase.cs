@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Conflux.Launcher;
 
 public enum LauncherPhase { Checking, Downloading, Applying, Ready, GameRunning, Failed, Blocked }

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 namespace Conflux.Launcher;
 
 internal sealed record ZipCentralEntry(

@@ -1,9 +1,6 @@
 namespace Conflux.Launcher;
 
-using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
-using System.Windows;
-using System.Windows.Threading;
 using System.Security.Principal;
 using Conflux.Setup;
 using Velopack;

@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace Conflux.Setup;
 
 public sealed record RecoveryFile(string Path, long Length, string Sha256, bool BackedUp);
