@@ -28,7 +28,7 @@ public sealed record InstallationLayout(
         {
             RejectReparseAncestors(markerPath);
             using var markerStream = File.OpenRead(markerPath);
-            if (markerStream.Length > 1024 * 1024)
+            if (markerStream.Length > GameMetadataJson.MaximumBytes)
             {
                 throw new InvalidDataException("Installation marker is too large.");
             }
