@@ -133,8 +133,8 @@ public sealed class GamePackageInstaller
             if (!expected.TryGetValue(entry.Name, out var file) || entry.Name != file.Path
                 || !paths.Add(entry.Name) || entry.Length != file.Length
                 || entry.CompressedLength > manifest.ArchiveLength
-                || (entry.ExternalAttributes >> 16 & 61440) == 40960
-                || (entry.ExternalAttributes & 0x400) != 0)
+                || (entry.ExternalAttributes >> 16 & 0xF000) == 0xA000
+                || (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0)
                 throw new InvalidDataException("Invalid ZIP entry.");
             byName[entry.Name] = entry;
         }
@@ -216,7 +216,7 @@ public sealed class GamePackageInstaller
             var path = entry.FullName;
             if (!expected.TryGetValue(path, out var file) || path != file.Path || !seen.Add(path)
                 || entry.Length != file.Length || entry.CompressedLength > manifest.ArchiveLength
-                || (entry.ExternalAttributes >> 16 & 61440) == 40960 || (entry.ExternalAttributes & 0x400) != 0) throw new InvalidDataException("Invalid ZIP entry.");
+                || (entry.ExternalAttributes >> 16 & 0xF000) == 0xA000 || (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Invalid ZIP entry.");
             var destination = Path.Combine(payload, file.Path.Replace('/', Path.DirectorySeparatorChar));
             GameVersionStore.Safe(destination); Directory.CreateDirectory(Path.GetDirectoryName(destination)!); GameVersionStore.Safe(destination);
             await using var input = entry.Open();
