@@ -46,7 +46,7 @@ public sealed class RepairTransaction
         if (Directory.Exists(gameRoot))
             foreach (string file in Directory.EnumerateFiles(gameRoot, "*", SearchOption.AllDirectories)) { string rel = Path.GetRelativePath(gameRoot, file).Replace('\\', '/'); if (rel == "installation.lock") continue; files.Add(Describe(file, "game/" + rel, destination.Legacy)); }
         long bytes = files.Where(f => f.BackedUp).Sum(f => f.Length);
-        if (availableBytes(root) < checked(bytes * 2 + 268435456)) throw new IOException("Not enough free space for a verified repair backup and restoration on this drive.");
+        if (availableBytes(root) < checked(bytes * 2 + 256 * 1024 * 1024)) throw new IOException("Not enough free space for a verified repair backup and restoration on this drive.");
         string transaction = Guid.NewGuid().ToString("N");
         var record = new RecoveryRecord(1, root, destination.LauncherRoot, destination.Legacy, transaction, BackupPath(root, transaction), active, files.ToArray());
         ValidateRecord(record, root);
