@@ -71,7 +71,7 @@ public sealed class RepairTransaction
         if (marker.RootElement.GetProperty("packageId").GetString() != "Conflux.Client" || marker.RootElement.GetProperty("schemaVersion").GetInt32() != 1 || marker.RootElement.GetProperty("layout").GetString() != (record.Legacy ? "legacy" : "nested")) throw new InvalidDataException("Restored installation marker is invalid.");
         if (new GameVersionStore(Layout(record)).ReadActive()?.Version != record.ActiveVersion) throw new InvalidDataException("Restored game activation differs.");
         if (record.Legacy) VerifyBridge(record);
-        File.Delete(RecordPath(record.Root));
+        File.Delete(RecordPath(record.Root)); Directory.Delete(record.BackupDirectory, true);
     }
     private static void VerifyBridge(RecoveryRecord record)
     {

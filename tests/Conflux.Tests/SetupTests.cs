@@ -61,6 +61,7 @@ public class SetupTests : TempFolder
         Assert.Equal((0, "", ""), Setup("complete-repair", Root));
         Assert.Equal(original, File.ReadAllText(marker));
         Assert.Equal((0, "complete", ""), Setup("repair-status", Root));
+        Assert.False(Directory.Exists(prepared.Out));
     }
 
     [Fact]
